@@ -288,7 +288,7 @@ namespace Library
                                 }
                                 else
                                 {
-                                    error = TWAINError.ERR_SOURCE_OPEN;
+                                    error = TWAINError.ERR_DEVICE_OPEN;
                                 }
                             }
                             else if (rc == TWAINConstant.TWRC_CANCEL)
