@@ -371,21 +371,28 @@ namespace Library
                             switch (bitmapInfo.bmiHeader.biBitCount)
                             {
                                 case 16:
-                                    // 12 bytes is three 4-byte colour masks, which this code
-                                    // assumes follow the header for 16 bpp and 32 bpp. 24 bpp has
-                                    // no table.
-                                    colorTableSize = 12;
+                                    // 12 bytes is three 4-byte colour masks, which follow the
+                                    // header for 16 bpp and 32 bpp only when biCompression is 3
+                                    // (BI_BITFIELDS). 24 bpp has no table.
+                                    if (bitmapInfo.bmiHeader.biCompression == 3)
+                                    {
+                                        colorTableSize = 12;
+                                    }
                                     break;
                                 case 24:
                                     break;
                                 case 32:
-                                    colorTableSize = 12;
+                                    if (bitmapInfo.bmiHeader.biCompression == 3)
+                                    {
+                                        colorTableSize = 12;
+                                    }
                                     break;
                                 default:
-                                    // A palettized DIB has 2^bitCount RGBQUAD entries of 4 bytes
-                                    // each. For example, 8 bpp gives 4*256 = 1024 bytes and 1 bpp
-                                    // gives 4*2 = 8 bytes.
-                                    colorTableSize = 4 * (1 << bitmapInfo.bmiHeader.biBitCount);
+                                    // A palettized DIB has biClrUsed RGBQUAD entries of 4 bytes
+                                    // each, or 2^bitCount when biClrUsed is 0. For example, a full
+                                    // 8 bpp table gives 4*256 = 1024 bytes and 1 bpp gives 4*2 = 8
+                                    // bytes.
+                                    colorTableSize = 4 * (bitmapInfo.bmiHeader.biClrUsed > 0 ? bitmapInfo.bmiHeader.biClrUsed : 1 << bitmapInfo.bmiHeader.biBitCount);
                                     break;
                             }
                             IntPtr hdc = GetDC(foregroundWindow);
@@ -406,6 +413,12 @@ namespace Library
                         }
                         else if (rc == TWAINConstant.TWRC_FAILURE)
                         {
+                            // The caller gets no image when the session fails, so one kept from an
+                            // earlier transfer is freed here.
+                            if (result != IntPtr.Zero)
+                            {
+                                DeleteObject(result);
+                            }
                             error = TWAINError.ERR_TRANSFER;
                         }
                         // Every XFERREADY is closed with ENDXFER and then RESET, whatever the

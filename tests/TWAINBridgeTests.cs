@@ -24,7 +24,7 @@ namespace Tests
 
         public TWAINBridgeTests()
         {
-            WritePage(24);
+            WritePage(24, 0);
             Reset();
         }
 
@@ -50,13 +50,16 @@ namespace Tests
         }
 
         /// <summary>
-        /// Writes a bottom-up page of Expected colours: 8 bits with a palette entry for each pixel,
-        /// 24 bits, or 32 bits whose BI_BITFIELDS masks put red in the lowest byte.
+        /// Writes a bottom-up page of Expected colours after a table of tableEntries 4-byte entries:
+        /// 8 bits with a palette entry for each pixel, all 256 or only those named in biClrUsed,
+        /// 24 bits, or 32 bits, plain or with BI_BITFIELDS masks (3 entries) that put red in the
+        /// lowest byte.
         /// </summary>
-        private static void WritePage(short bitCount)
+        private static void WritePage(short bitCount, int tableEntries)
         {
             int stride = (Width * bitCount + 31) / 32 * 4;
-            int tableSize = bitCount == 8 ? 1024 : bitCount == 32 ? 12 : 0;
+            int tableSize = 4 * tableEntries;
+            bool masks = bitCount == 32 && tableEntries == 3;
             using (BinaryWriter writer = new BinaryWriter(File.Create(Page)))
             {
                 writer.Write((short)0x4D42);
@@ -68,14 +71,16 @@ namespace Tests
                 writer.Write(Height);
                 writer.Write((short)1);
                 writer.Write(bitCount);
-                writer.Write(bitCount == 32 ? 3 : 0);
+                writer.Write(masks ? 3 : 0);
                 writer.Write(stride * Height);
-                writer.Write(new byte[16]);
-                for (int i = 0; bitCount == 8 && i < 256; i++)
+                writer.Write(new byte[8]);
+                writer.Write(bitCount == 8 && tableEntries < 256 ? tableEntries : 0);
+                writer.Write(0);
+                for (int i = 0; bitCount == 8 && i < tableEntries; i++)
                 {
                     writer.Write(Expected(i % Width, i / Width % Height).ToArgb() & 0xFFFFFF);
                 }
-                if (bitCount == 32)
+                if (masks)
                 {
                     writer.Write(0xFF);
                     writer.Write(0xFF00);
@@ -94,9 +99,13 @@ namespace Tests
                         {
                             writer.Write(new byte[] { color.B, color.G, color.R });
                         }
-                        else
+                        else if (masks)
                         {
                             writer.Write(color.R | color.G << 8 | color.B << 16);
+                        }
+                        else
+                        {
+                            writer.Write(color.ToArgb() & 0xFFFFFF);
                         }
                     }
                     writer.Write(new byte[stride - Width * bitCount / 8]);
@@ -113,12 +122,14 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(8)]
-        [InlineData(24)]
-        [InlineData(32)]
-        public void ScanReturnsThePage(short bitCount)
+        [InlineData(8, 256)]
+        [InlineData(8, Width * Height)]
+        [InlineData(24, 0)]
+        [InlineData(32, 3)]
+        [InlineData(32, 0)]
+        public void ScanReturnsThePage(short bitCount, int tableEntries)
         {
-            WritePage(bitCount);
+            WritePage(bitCount, tableEntries);
             IntPtr bitmap = TWAINBridge.Image();
             using (Bitmap page = Image.FromHbitmap(bitmap))
             {
