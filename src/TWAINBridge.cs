@@ -88,7 +88,7 @@ namespace Library
         {
             public static int ERR_DRIVER = 1;
 
-            public static int ERR_SOURCE_OPEN = 2;
+            public static int ERR_MANAGER_OPEN = 2;
 
             public static int ERR_SOURCE_SELECT = 3;
 
@@ -302,7 +302,7 @@ namespace Library
                         }
                         else
                         {
-                            error = TWAINError.ERR_SOURCE_OPEN;
+                            error = TWAINError.ERR_MANAGER_OPEN;
                         }
                         // Any error set during startup skips the message pump and goes straight to
                         // teardown, with state telling it how far the session got.
