@@ -212,19 +212,16 @@ namespace Library
                     if (stage < 0)
                     {
                         stage++;
-                        string manufacturer = "TelnoVio, Inc.";
                         string product = ".NET Library";
-                        short majorNum = 1;
-                        short minorNum = 0;
-                        origin.Version.MajorNum = majorNum;
-                        origin.Version.MinorNum = minorNum;
+                        origin.Version.MajorNum = 1;
+                        origin.Version.MinorNum = 0;
                         origin.Version.Language = TWAINConstant.TWLG_ENGLISH_USA;
                         origin.Version.Country = TWAINConstant.TWCY_USA;
                         origin.Version.Info.s = product;
                         origin.ProtocolMajor = TWAINConstant.TWON_PROTOCOLMAJOR;
                         origin.ProtocolMinor = TWAINConstant.TWON_PROTOCOLMINOR;
                         origin.SupportedGroups = TWAINConstant.DG_CONTROL | TWAINConstant.DG_IMAGE;
-                        origin.Manufacturer.s = manufacturer;
+                        origin.Manufacturer.s = "TelnoVio, Inc.";
                         origin.ProductFamily.s = product;
                         origin.ProductName.s = product;
                         // ShowUI=1 lets the source present its own scan dialog. ModalUI is left at
