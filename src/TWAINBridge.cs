@@ -330,14 +330,14 @@ namespace Library
                         // The loop is left only from here, and always after the teardown above.
                         break;
                     }
-                    MSG lpMsg = default(MSG);
+                    MSG msg = default(MSG);
                     // This blocks until a message arrives, so the loop only advances when the
                     // source or the dialog posts something.
-                    GetMessage(ref lpMsg, IntPtr.Zero, 0, 0);
+                    GetMessage(ref msg, IntPtr.Zero, 0, 0);
                     // TW_EVENT needs a pointer to the MSG, so the message is copied into unmanaged
                     // memory. That memory is freed right after the call.
-                    IntPtr msgPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(lpMsg));
-                    Marshal.StructureToPtr(lpMsg, msgPtr, fDeleteOld: false);
+                    IntPtr msgPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(msg));
+                    Marshal.StructureToPtr(msg, msgPtr, fDeleteOld: false);
                     bool dispatch = false;
                     TW_EVENT twEvent = default(TW_EVENT);
                     twEvent.pEvent = msgPtr;
@@ -437,8 +437,8 @@ namespace Library
                     }
                     if (dispatch)
                     {
-                        TranslateMessage(ref lpMsg);
-                        DispatchMessage(ref lpMsg);
+                        TranslateMessage(ref msg);
+                        DispatchMessage(ref msg);
                     }
                 }
             }
